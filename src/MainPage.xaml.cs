@@ -112,7 +112,7 @@ namespace IceEffect
         {
             iLinePoint2.X = e.GetPosition(this).X;
             iLinePoint2.Y = e.GetPosition(this).Y;
-            if (LineReady())
+            if (iDrawing && LineReady())
             {
                 DrawMaskLine(iLinePoint1, iLinePoint2);
                 // The end of this segment becomes the start of the next, so consecutive moves join
