@@ -146,5 +146,21 @@ namespace IceEffect.Tests
 
             Assert.Contains("browser: http://apps.example/iceeffect", output.ToString());
         }
+
+        [Fact]
+        public void DeactivatedWipeComesBackOnActivation()
+        {
+            Assert.Equal(0, Launch("down 50 50\nmove 400 700\nup 400 700\ndeactivate\n"));
+
+            Assert.Equal(0, Launch("", "activated"));
+            Assert.True(Red(View.Pixels[375 * 480 + 225]) < Red(View.Pixels[100 * 480 + 400]) - 20);
+
+            using (var store = IsolatedStorageFile.GetUserStoreForApplication()) {
+                store.DeleteFile("iceeffect.mask");
+                store.DeleteFile("iceeffect.bg");
+            }
+            Launch("", "activated");
+            Assert.True(MainPage.maskBitmap.Pixels.All(p => Alpha(p) == 240));
+        }
     }
 }
