@@ -26,12 +26,6 @@ namespace IceEffect.Tests
         static int Red(int pixel) { return pixel >> 16 & 255; }
         static int Alpha(int pixel) { return pixel >> 24 & 255; }
 
-        static int Run(string input, params string[] args)
-        {
-            Console.SetIn(new StringReader(input));
-            return PhoneHost.Main(args);
-        }
-
         static void Touch(params string[] commands)
         {
             foreach (string command in commands) {
@@ -45,7 +39,8 @@ namespace IceEffect.Tests
             foreach (FieldInfo field in typeof(MainPage).GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)) {
                 field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
             }
-            return Run(input, args);
+            Console.SetIn(new StringReader(input));
+            return PhoneHost.Main(args);
         }
 
         [Fact]
