@@ -24,7 +24,7 @@ namespace Microsoft.Phone.Controls
         /// <summary>Opens the page whose XAML the uri names, laid out on the phone's 480x800 portrait screen.</summary>
         public void Navigate(Uri source)
         {
-            string pageClass = (string)Application.ReadXaml(source.OriginalString)?.Attribute(XName.Get("Class", "http://schemas.microsoft.com/winfx/2006/xaml"));
+            string pageClass = (string)Application.ReadXaml(source.OriginalString)?.Attribute(XName.Get("Class", Application.XamlNamespace));
             Type pageType = pageClass == null ? null : typeof(PhoneApplicationFrame).Assembly.GetType(pageClass);
             if (pageType == null) {
                 NavigationFailed?.Invoke(this, new NavigationFailedEventArgs());

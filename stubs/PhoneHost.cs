@@ -40,7 +40,7 @@ namespace IceEffect
             return 0;
         }
 
-        public static App Start(bool activated)
+        public static void Start(bool activated)
         {
             var app = new App();
             if (activated) {
@@ -49,7 +49,6 @@ namespace IceEffect
                 PhoneApplicationService.Current.RaiseLaunching();
             }
             app.RootFrame.Navigate(new Uri("/MainPage.xaml", UriKind.Relative));
-            return app;
         }
 
         /// <summary>Carries out "down|move|up X Y" or "tap LABEL"; false for a line it does not know.</summary>

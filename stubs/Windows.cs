@@ -56,7 +56,7 @@ namespace System.Windows
 
     public class Application
     {
-        const string XamlNamespace = "http://schemas.microsoft.com/winfx/2006/xaml";
+        internal const string XamlNamespace = "http://schemas.microsoft.com/winfx/2006/xaml";
 
         public Application() { Current = this; }
 
