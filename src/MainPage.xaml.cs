@@ -502,7 +502,10 @@ namespace IceEffect
             StreamResourceInfo sri = null;
             Uri uri = new Uri(fn, UriKind.Relative);
             sri = Application.GetResourceStream(uri);
-            return PictureDecoder.DecodeJpeg(sri.Stream);
+            using (sri.Stream)
+            {
+                return PictureDecoder.DecodeJpeg(sri.Stream);
+            }
         }
 
         private static PhotoChooserTask photoChooserTask;
@@ -524,16 +527,28 @@ namespace IceEffect
             StreamResourceInfo file = Application.GetResourceStream(uri);
 
             // Written at the view's own size with JPEG quality 85.
-            viewBitmap.SaveJpeg(fileStream, viewBitmap.PixelWidth, viewBitmap.PixelHeight, 0, 85);
-            fileStream.Close();
+            try
+            {
+                viewBitmap.SaveJpeg(fileStream, viewBitmap.PixelWidth, viewBitmap.PixelHeight, 0, 85);
+            }
+            finally
+            {
+                fileStream.Close();
+            }
 
             // reopen the tmp jpeg file for reading
             fileStream = userStore.OpenFile(tempFilename, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 
             MediaLibrary fdmMediaLibrary = new MediaLibrary();
             // save the picture to the media library as iceeffect.jpg
-            fdmMediaLibrary.SavePicture("iceeffect.jpg", fileStream);
-            fileStream.Close();
+            try
+            {
+                fdmMediaLibrary.SavePicture("iceeffect.jpg", fileStream);
+            }
+            finally
+            {
+                fileStream.Close();
+            }
         }
 
         private void btnDelete_Click(object sender, EventArgs e)
