@@ -96,7 +96,9 @@ namespace Microsoft.Phone.Tasks
         public void Show()
         {
             string path = Console.ReadLine();
-            Completed?.Invoke(this, new PhotoResult { ChosenPhoto = string.IsNullOrEmpty(path) ? null : File.OpenRead(path) });
+            // The chooser owns the photo's stream and closes it once the app has handled it.
+            using (Stream photo = string.IsNullOrEmpty(path) ? null : File.OpenRead(path))
+                Completed?.Invoke(this, new PhotoResult { ChosenPhoto = photo });
         }
     }
 
