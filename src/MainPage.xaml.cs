@@ -1,5 +1,5 @@
 using System;
-using System.IO.IsolatedStorage;
+using System.IO.IsolatedStorage; // to save temp jpg file
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -12,10 +12,7 @@ using System.IO;
 using System.Windows.Media.Imaging;
 using System.Windows.Resources;
 
-using System.IO.IsolatedStorage; // to save temp jpg file
 using Microsoft.Phone.Shell;
-using System.Windows.Media.Imaging;
-using System.Windows.Controls;
 
 using Microsoft.Phone;
 using Microsoft.Xna.Framework.Media; // save to media library
