@@ -60,8 +60,8 @@ namespace IceEffect
             int min = -1;
 
             for ( int i = 0; i < 20; i ++ ) {
-                g = Math.Exp(-1.0 * (double)(i * i) / (2.0 * c * c));
-                b = Math.Sqrt(2.0 * 3.14159265358979323846 * c);
+                g = Math.Exp(-1.0 * (i * i) / (2.0 * c * c));
+                b = Math.Sqrt(2.0 * Math.PI * c);
                 b = 1.0 / b;
                 a = 1.0 - g*b;
                 iGradientTable[i] = (Int32)(a*255);
@@ -409,7 +409,7 @@ namespace IceEffect
                         uint pixelValue = (uint)iceBitmap.Pixels[offset];
                         // Initial mask alpha is 240 everywhere, so the first view shows mostly ice
                         // with a little background through it.
-                        byte alpha = (byte)(240);
+                        byte alpha = 240;
                         int mult = (byte)(pixelValue >> 24);
                         if (mult == 0) mult = 1;
                         mult = 65280 / mult;
