@@ -313,25 +313,23 @@ namespace IceEffect
         /// </summary>
         private void circlePoints(int cx, int cy, int x, int y, int pix, int stride, int h, int w)
         {
-            int alpha = pix;
-
             if (x == 0)
             {
-                SetPixelData(alpha, cx, cy + y, stride, h, w);
+                SetPixelData(pix, cx, cy + y, stride, h, w);
                 SetPixelData(pix, cx, cy - y, stride, h, w);
                 SetPixelData(pix, cx + y, cy, stride, h, w);
                 SetPixelData(pix, cx - y, cy, stride, h, w);
             }
             else if (x == y)
             {
-                SetPixelData(alpha, cx + x, cy + y, stride, h, w);
+                SetPixelData(pix, cx + x, cy + y, stride, h, w);
                 SetPixelData(pix, cx - x, cy + y, stride, h, w);
                 SetPixelData(pix, cx + x, cy - y, stride, h, w);
                 SetPixelData(pix, cx - x, cy - y, stride, h, w);
             }
             else if (x < y)
             {
-                SetPixelData(alpha, cx + x, cy + y, stride, h, w);
+                SetPixelData(pix, cx + x, cy + y, stride, h, w);
                 SetPixelData(pix, cx - x, cy + y, stride, h, w);
                 SetPixelData(pix, cx + x, cy - y, stride, h, w);
                 SetPixelData(pix, cx - x, cy - y, stride, h, w);
@@ -343,10 +341,8 @@ namespace IceEffect
         }
         
 
-        private void circleMidpoint(int xCenter, int yCenter, int radius, int c, int stride, int h, int w)
+        private void circleMidpoint(int xCenter, int yCenter, int radius, int pix, int stride, int h, int w)
         {
-            int pix = c;
-
             int x = 0;
             int y = radius;
             // Integer form of the midpoint decision value 5/4 - r.
