@@ -516,8 +516,6 @@ namespace IceEffect
 
             // get a host based file descriptor and save to that
             var fileStream = userStore.CreateFile(tempFilename);
-            Uri uri = new Uri("iceeffecttmp.jpg", UriKind.Relative);
-            StreamResourceInfo file = Application.GetResourceStream(uri);
 
             // Written at the view's own size with JPEG quality 85.
             try
